@@ -559,7 +559,7 @@ namespace RspakTool
                     // Only '\\' splits folder from name, so the name part may contain file
                     // wildcards for GetFiles.
                     int sep = modelPath.LastIndexOf('\\');
-                    string lookIn = sep == -1 ? dir : Path.Combine(dir, modelPath.Substring(0, sep));
+                    string lookIn = sep == -1 ? dir : Path.Combine(dir, modelPath.Substring(0, sep).Replace('\\', Path.DirectorySeparatorChar));
                     string name = modelPath.Substring(sep + 1);
                     bool found = Directory.GetFiles(lookIn, name).Length > 0;
                     if (!found)
@@ -586,7 +586,7 @@ namespace RspakTool
                     foreach (string modelPath in lt.Descendants().Where(e => e.Name.LocalName == "Mechunit").Select(e => e.Attribute("library")).Where(a => a != null).Select(a => a.Value))
                     {
                         int sep = modelPath.LastIndexOf('\\');
-                        string lookIn = sep == -1 ? dir : Path.Combine(dir, modelPath.Substring(0, sep));
+                        string lookIn = sep == -1 ? dir : Path.Combine(dir, modelPath.Substring(0, sep).Replace('\\', Path.DirectorySeparatorChar));
                         string name = modelPath.Substring(sep + 1);
                         bool found = Directory.GetFiles(lookIn, name).Length > 0;
                         if (!found)

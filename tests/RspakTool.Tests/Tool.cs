@@ -56,6 +56,26 @@ namespace RspakTool.Tests
         }
 
         /// <summary>
+        /// Writes a small rslib: a zip holding a PIM.xml that defines one model of MechanismType 2,
+        /// and a Preview.png.
+        /// </summary>
+        public static void WriteRslib(string path, string modelName)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (ZipArchive zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            {
+                using (StreamWriter w = new StreamWriter(zip.CreateEntry("PIM.xml").Open()))
+                {
+                    w.Write("<PIM><MechanismDef><MechanismType Value=\"2\"/><ModelName>" + modelName + "</ModelName></MechanismDef></PIM>");
+                }
+                using (StreamWriter w = new StreamWriter(zip.CreateEntry("Preview.png").Open()))
+                {
+                    w.Write("preview of " + modelName);
+                }
+            }
+        }
+
+        /// <summary>
         /// The entries of a zip, by name, with their text.
         /// </summary>
         public static Dictionary<string, string> Entries(string zipPath)
