@@ -318,9 +318,9 @@ namespace RspakTool
                             File.WriteAllText(source, tmp);
                         }
 
-                        // Matching uses backslashes, which is the form Path.Combine produces for
-                        // targets on Windows.
-                        if (target.EndsWith(@"LibraryComponents\LibraryTypes.xml", StringComparison.OrdinalIgnoreCase))
+                        // Matching uses backslashes. A '/' in the target, from Path.Combine outside
+                        // Windows or from the spec, counts as one.
+                        if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\LibraryTypes.xml", StringComparison.OrdinalIgnoreCase))
                         {
                             // Check XML format
                             LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-librarytypes", "LibraryTypes.xsd");
@@ -333,11 +333,11 @@ namespace RspakTool
                                 extractedThumbnail = ExtractPreview(source);
                             }
                         }
-                        else if (target.EndsWith(@"LibraryComponents\MechunitLibraryMap.xml", StringComparison.OrdinalIgnoreCase))
+                        else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\MechunitLibraryMap.xml", StringComparison.OrdinalIgnoreCase))
                         {
                             LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-mechunitlibrarymap", "MechunitLibraryMap.xsd");
                         }
-                        else if (target.EndsWith(@"LibraryComponents\ControllerTemplates.xml", StringComparison.OrdinalIgnoreCase))
+                        else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\ControllerTemplates.xml", StringComparison.OrdinalIgnoreCase))
                         {
                             LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-controllertemplates", "ControllerTemplates.xsd");
                         }
@@ -706,12 +706,12 @@ namespace RspakTool
                 {
                     return null;
                 }
-                string p = Path.Combine(Path.GetDirectoryName(libraryTypesPath), preview);
+                string p = Path.Combine(Path.GetDirectoryName(libraryTypesPath), preview.Replace('\\', Path.DirectorySeparatorChar));
                 // A wildcard in the preview name is resolved to the first matching file in that
                 // directory. If nothing matches, p becomes null and no preview is returned.
                 if (p.Contains("*"))
                 {
-                    int idx = p.LastIndexOf('\\');
+                    int idx = p.LastIndexOf(Path.DirectorySeparatorChar);
                     p = Directory.GetFiles(p.Substring(0, idx), p.Substring(idx + 1)).FirstOrDefault();
                 }
                 if(p != null && File.Exists(p))
