@@ -16,7 +16,13 @@ namespace RspakTool.Tests
 
         static Tool()
         {
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Directory.Delete(root, true);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) =>
+            {
+                if (Directory.Exists(root))
+                {
+                    Directory.Delete(root, true);
+                }
+            };
         }
 
         public static (int Code, string Output) Run(params string[] args)
