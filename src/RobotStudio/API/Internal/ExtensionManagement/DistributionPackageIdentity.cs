@@ -91,9 +91,7 @@ namespace RobotStudio.API.Internal.ExtensionManagement
 
       public override bool Equals(object obj)
       {
-         // A direct cast, so a non-identity object throws InvalidCastException instead of
-         // returning false.
-         return Equals((DistributionPackageIdentity)obj);
+         return Equals(obj as DistributionPackageIdentity);
       }
 
       public bool Equals(DistributionPackageIdentity other)
