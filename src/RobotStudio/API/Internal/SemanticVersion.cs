@@ -58,15 +58,22 @@ namespace RobotStudio.API.Internal
          if (!match.Success)
             return null;
 
-         return new SemanticVersion
-         (
-            text,
-            GetNum(match.Groups["major"]),
-            GetNum(match.Groups["minor"]),
-            GetNum(match.Groups["patch"]),
-            match.Groups["prerelease"].Value,
-            match.Groups["metadata"].Value
-         );
+         try
+         {
+            return new SemanticVersion
+            (
+               text,
+               GetNum(match.Groups["major"]),
+               GetNum(match.Groups["minor"]),
+               GetNum(match.Groups["patch"]),
+               match.Groups["prerelease"].Value,
+               match.Groups["metadata"].Value
+            );
+         }
+         catch (OverflowException)
+         {
+            return null;
+         }
       }
 
       public static bool TryParse(string text, out SemanticVersion sv)
@@ -94,15 +101,22 @@ namespace RobotStudio.API.Internal
          if (!match.Success)
             return null;
 
-         return new SemanticVersion
-         (
-            text,
-            GetNum(match.Groups["major"]),
-            GetNum(match.Groups["minor"]),
-            GetNum(match.Groups["patch"]),
-            "",
-            BuildMetaData
-         );
+         try
+         {
+            return new SemanticVersion
+            (
+               text,
+               GetNum(match.Groups["major"]),
+               GetNum(match.Groups["minor"]),
+               GetNum(match.Groups["patch"]),
+               "",
+               BuildMetaData
+            );
+         }
+         catch (OverflowException)
+         {
+            return null;
+         }
       }
 
       private static int GetNum(Group group)
@@ -110,8 +124,8 @@ namespace RobotStudio.API.Internal
          if (!group.Success)
             return 0;
 
-         // Can throw OverflowException when a digit run exceeds int.MaxValue, although the pattern
-         // accepted it.
+         // Throws OverflowException when a digit run exceeds int.MaxValue, although the pattern
+         // accepted it; Parse and ParseLegacy then return null.
          return int.Parse(group.Value, System.Globalization.CultureInfo.InvariantCulture);
       }
 
