@@ -302,6 +302,8 @@ namespace RspakTool
                             return;
                         }
                         Console.WriteLine("Adding " + source);
+                        // A preview is looked for beside the source, not beside a temp file.
+                        string sourceDir = Path.GetDirectoryName(source);
 
                         if (replaceParams)
                         {
@@ -313,44 +315,49 @@ namespace RspakTool
                             }
                             // Substituted content goes to a temp file, so the schema checks and
                             // the zip entry use the replaced text. The temp file is deleted once
-                            // the entry is created.
+                            // the entry is created or a check fails.
                             source = Path.GetTempFileName();
                             File.WriteAllText(source, tmp);
                         }
 
-                        // Matching uses backslashes. A '/' in the target, from Path.Combine outside
-                        // Windows or from the spec, counts as one.
-                        if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\LibraryTypes.xml", StringComparison.OrdinalIgnoreCase))
+                        try
                         {
-                            // Check XML format
-                            LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-librarytypes", "LibraryTypes.xsd");
-
-                            // Try to extract the thumbnail image from the preview file defined in .LibraryTypes.xml
-                            if (extractThumbnail)
+                            // Matching uses backslashes. A '/' in the target, from Path.Combine
+                            // outside Windows or from the spec, counts as one.
+                            if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\LibraryTypes.xml", StringComparison.OrdinalIgnoreCase))
                             {
-                                // A later LibraryTypes.xml replaces the preview taken from an
-                                // earlier one.
-                                extractedThumbnail = ExtractPreview(source);
+                                // Check XML format
+                                LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-librarytypes", "LibraryTypes.xsd");
+
+                                // Try to extract the thumbnail image from the preview file defined in .LibraryTypes.xml
+                                if (extractThumbnail)
+                                {
+                                    // A later LibraryTypes.xml replaces the preview taken from an
+                                    // earlier one.
+                                    extractedThumbnail = ExtractPreview(source, sourceDir);
+                                }
                             }
-                        }
-                        else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\MechunitLibraryMap.xml", StringComparison.OrdinalIgnoreCase))
-                        {
-                            LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-mechunitlibrarymap", "MechunitLibraryMap.xsd");
-                        }
-                        else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\ControllerTemplates.xml", StringComparison.OrdinalIgnoreCase))
-                        {
-                            LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-controllertemplates", "ControllerTemplates.xsd");
-                        }
+                            else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\MechunitLibraryMap.xml", StringComparison.OrdinalIgnoreCase))
+                            {
+                                LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-mechunitlibrarymap", "MechunitLibraryMap.xsd");
+                            }
+                            else if (target.Replace('/', '\\').EndsWith(@"LibraryComponents\ControllerTemplates.xml", StringComparison.OrdinalIgnoreCase))
+                            {
+                                LoadAndValidate(source, "urn:dravevio-robotics-robotstudio-controllertemplates", "ControllerTemplates.xsd");
+                            }
 
-                        if (string.Equals(target, Path.Combine(rootDir, "Thumbnail.png"), StringComparison.OrdinalIgnoreCase))
-                        {
-                            extractThumbnail = false;
+                            if (string.Equals(target, Path.Combine(rootDir, "Thumbnail.png"), StringComparison.OrdinalIgnoreCase))
+                            {
+                                extractThumbnail = false;
+                            }
+                            zf.CreateEntryFromFile(source, target);
                         }
-                        zf.CreateEntryFromFile(source, target);
-
-                        if (replaceParams)
+                        finally
                         {
-                            File.Delete(source);
+                            if (replaceParams)
+                            {
+                                File.Delete(source);
+                            }
                         }
                     }
 
@@ -692,7 +699,7 @@ namespace RspakTool
             return false;
         }
 
-        private static byte[] ExtractPreview(string libraryTypesPath)
+        private static byte[] ExtractPreview(string libraryTypesPath, string previewDir)
         {
             try
             {
@@ -706,7 +713,7 @@ namespace RspakTool
                 {
                     return null;
                 }
-                string p = Path.Combine(Path.GetDirectoryName(libraryTypesPath), preview.Replace('\\', Path.DirectorySeparatorChar));
+                string p = Path.Combine(previewDir, preview.Replace('\\', Path.DirectorySeparatorChar));
                 // A wildcard in the preview name is resolved to the first matching file in that
                 // directory. If nothing matches, p becomes null and no preview is returned.
                 if (p.Contains("*"))
