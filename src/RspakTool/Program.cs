@@ -42,7 +42,7 @@ namespace RspakTool
             string input = null; // input .rspakspec file or directory
             string directory = null; // directory to zip into a rspak
             string output = null; // output rspak file or directory
-            string pak = null; // root directory for source files
+            string srcdir = null; // root directory for source files
             string verify = null; // verify LibraryComponents
             bool setDate = true;
 
@@ -77,7 +77,7 @@ namespace RspakTool
                             output = args[++i];
                             break;
                         case "-s":
-                            pak = args[++i];
+                            srcdir = args[++i];
                             break;
                         case "-nd":
                             setDate = false;
@@ -111,7 +111,7 @@ namespace RspakTool
                 // verification.
                 if(input != null)
                 {
-                    CreateRsPak(input, output, pak, parameters, setDate);
+                    CreateRsPak(input, output, srcdir, parameters, setDate);
                 }
                 else if (directory != null)
                 {
