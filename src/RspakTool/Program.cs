@@ -223,7 +223,7 @@ namespace RspakTool
                 e.Value = DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
 
-            XDocument manifest = new XDocument(new object[] { element });
+            XDocument manifest = new XDocument(element);
 
             string rootDir = spec.Element("RootDir").Value.Trim();
 
@@ -243,8 +243,7 @@ namespace RspakTool
             // Create output rspak file name if not given or output path is a directory.
             if (output?.EndsWith(".rspak", StringComparison.OrdinalIgnoreCase) != true)
             {
-                string name = rootDir;
-                output = Path.Combine(output ?? Path.GetDirectoryName(input), name + ".rspak");
+                output = Path.Combine(output ?? Path.GetDirectoryName(input), rootDir + ".rspak");
             }
 
             if (string.IsNullOrEmpty(srcdir))
