@@ -99,10 +99,10 @@ namespace RobotStudio.API.Internal
          // settled after the loop.
          while (index_lhs < length_lhs && index_rhs < length_rhs)
          {
-            bool bigLeft  = Char.IsDigit(lhs[index_lhs]);
-            bool bigRight = Char.IsDigit(rhs[index_rhs]);
+            bool leftIsDigit  = Char.IsDigit(lhs[index_lhs]);
+            bool rightIsDigit = Char.IsDigit(rhs[index_rhs]);
 
-            if (bigLeft && bigRight)
+            if (leftIsDigit && rightIsDigit)
             {
                // Up to first non-digit or the end of the string.
                string leftDigits = "";
