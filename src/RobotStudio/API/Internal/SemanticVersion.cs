@@ -93,7 +93,7 @@ namespace RobotStudio.API.Internal
          string[] items = text.Split('.');
 
          string version         = string.Join(".", items.Take(3));
-         string BuildMetaData   = string.Join(".", items.Skip(3));
+         string metadata        = string.Join(".", items.Skip(3));
 
          Match match = _regex.Match(version);
 
@@ -110,7 +110,7 @@ namespace RobotStudio.API.Internal
                GetNum(match.Groups["minor"]),
                GetNum(match.Groups["patch"]),
                "",
-               BuildMetaData
+               metadata
             );
          }
          catch (OverflowException)
