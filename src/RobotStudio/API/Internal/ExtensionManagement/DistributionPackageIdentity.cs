@@ -84,9 +84,7 @@ namespace RobotStudio.API.Internal.ExtensionManagement
          if (nameComp != 0)
             return nameComp;
 
-         int verComp = Version.CompareTo(other.Version);
-
-         return verComp;
+         return Version.CompareTo(other.Version);
       }
 
       public override bool Equals(object obj)
